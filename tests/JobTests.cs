@@ -8,8 +8,6 @@ using Xunit;
 /// </summary>
 public class JobTests : LicenseTestBase
 {
-    private const string WellFormedKey = "ABC-12345678-123456";
-
     [Fact]
     public void Initialize_BuildsTheLicenseKeyPath()
     {

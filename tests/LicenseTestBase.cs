@@ -12,6 +12,11 @@ using Xunit;
 public abstract class LicenseTestBase : IDisposable
 {
     /// <summary>
+    /// スタンドインの書式に合うプロダクトキー (ユーザー番号123456)
+    /// </summary>
+    protected const string WellFormedKey = "ABC-12345678-123456";
+
+    /// <summary>
     /// テストごとの会社名
     /// </summary>
     protected readonly string Company = "SecurityTest" + Guid.NewGuid().ToString("N");

@@ -7,8 +7,6 @@ using Xunit;
 /// </summary>
 public class RuleTests : LicenseTestBase
 {
-    private const string WellFormedKey = "ABC-12345678-123456";
-
     [Theory]
     [InlineData("199999", false, false)]
     [InlineData("200000", true, false)]
