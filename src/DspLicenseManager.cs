@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
-using WF = System.Windows.Forms;
 
 public class DspLicenseManager : IDisposable
 {
