@@ -994,7 +994,7 @@ public class DspLicenseManager : IDisposable
     /// <param name="activatePointType">アクティベート確認を行うタイミング区分</param>
     private void TryActivateOfOnline(ActivatePointTypes activatePointType)
     {
-        Cursor bekCursor = Mouse.OverrideCursor;
+        Cursor previousCursor = Mouse.OverrideCursor;
         Mouse.OverrideCursor = Cursors.Wait;
 
         // With no valid product key, or when the user gives up waiting for the lock, this returns
@@ -1103,7 +1103,7 @@ public class DspLicenseManager : IDisposable
             }
         }
 
-        Mouse.OverrideCursor = bekCursor;
+        Mouse.OverrideCursor = previousCursor;
     }
 
 
@@ -1164,7 +1164,7 @@ public class DspLicenseManager : IDisposable
                     // This becomes true only when no other process holds the process mutex for
                     // this key. Only the last process using the key returns the licence to the
                     // server.
-                    bool ctrlDispLisence = false;
+                    bool isLastProcess = false;
                     // This process's own process mutex is closed first. Otherwise OpenExisting
                     // would always find it and the release would never happen.
                     if (this._licenseProcessMutex is not null)
@@ -1179,10 +1179,10 @@ public class DspLicenseManager : IDisposable
                     }
                     catch (Exception)
                     {
-                        ctrlDispLisence = true;
+                        isLastProcess = true;
                     }
 
-                    if ((this._isProductKey == true && this._isLicense == true) && ctrlDispLisence)
+                    if ((this._isProductKey == true && this._isLicense == true) && isLastProcess)
                     {
                         // In disorder mode the server is not contacted. Only the reference time is
                         // moved, so the next start can detect a clock set back.
