@@ -897,18 +897,18 @@ public class DspLicenseManager : IDisposable
 
             if (pkInfo.Length >= 2)
             {
-                var tmp = pkInfo[1];
+                var secondBlock = pkInfo[1];
                 // The second block needs at least 7 characters, and its third character is the
                 // edition digit. For example, a second block of "12345678" gives edition 3. Fewer
                 // than two blocks, a short block or a non-digit give -1.
-                if (tmp is not null && tmp.Length >= 7)
+                if (secondBlock is not null && secondBlock.Length >= 7)
                 {
-                    var edNoStr = tmp.Substring(2, 1);
-                    int tryParseIntTmp = -1;
+                    var edNoStr = secondBlock.Substring(2, 1);
+                    int parsedEdition = -1;
 
-                    if (int.TryParse(edNoStr, out tryParseIntTmp))
+                    if (int.TryParse(edNoStr, out parsedEdition))
                     {
-                        result = tryParseIntTmp;
+                        result = parsedEdition;
                     }
                 }
             }
